@@ -42,7 +42,7 @@ public sealed class DeviceWatcher : System.IDisposable
     public void Poll()
     {
         var now = _player.Devices()
-            .Select(d => d.name)
+            .Select(d => d.Name)
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .ToHashSet();
         // Set differences by device name: two outputs sharing a name count as one, and a rename

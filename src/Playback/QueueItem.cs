@@ -7,10 +7,6 @@ namespace RaldaRex.Playback;
 /// Lives in Playback so the queue and player can agree on it; the UI only renders it.
 /// Kept as a tagged record rather than an interface: the three kinds differ only in
 /// which field carries the load, and every consumer switches on Kind anyway.
-/// </summary>
-public enum ItemKind { Station, Episode, Track }
-
-/// <summary>
 /// Exactly one of Station, Episode or Track must be set, matching Kind; construct through Of so
 /// every accessor's null-forgiving read holds.
 /// </summary>

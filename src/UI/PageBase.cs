@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using RaldaRex.Core;
 using RaldaRex.Playback;
-using RaldaRex.Settings;
 
 namespace RaldaRex.UI;
 
