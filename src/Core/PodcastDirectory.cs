@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -50,7 +51,7 @@ public static class PodcastDirectory
         string cc = countryCode.ToLowerInvariant();
         // The top-chart endpoint wants a lower-case country code, while the search and lookup
         // endpoints below take upper case.
-        string? body = await GetAsync($"https://rss.marketingtools.apple.com/api/v2/{cc}/podcasts/top/{limit}/podcasts.json");
+        string? body = await GetAsync($"{Host("https://rss.marketingtools.apple.com")}/api/v2/{cc}/podcasts/top/{limit}/podcasts.json");
         if (body == null) return new List<Podcast>();
 
         try
@@ -99,17 +100,24 @@ public static class PodcastDirectory
         if (q.Length == 0) return new List<Podcast>();
         // Without a country the search uses "IT" as the store.
         string cc = string.IsNullOrWhiteSpace(countryCode) ? "IT" : countryCode.ToUpperInvariant();
-        string? body = await GetAsync($"https://itunes.apple.com/search?media=podcast&entity=podcast&limit={limit}&country={cc}&term={Uri.EscapeDataString(q)}");
+        string? body = await GetAsync($"{Host("https://itunes.apple.com")}/search?media=podcast&entity=podcast&limit={limit}&country={cc}&term={Uri.EscapeDataString(q)}");
         return body == null ? new List<Podcast>() : ParseSearch(body, cc);
     }
 
     public static async Task<Podcast?> LookupAsync(string id, string? countryCode = null)
     {
         string cc = string.IsNullOrWhiteSpace(countryCode) ? "IT" : countryCode.ToUpperInvariant();
-        string? body = await GetAsync($"https://itunes.apple.com/lookup?id={id}&entity=podcast&country={cc}");
+        string? body = await GetAsync($"{Host("https://itunes.apple.com")}/lookup?id={id}&entity=podcast&country={cc}");
         // Lookup can return more than one entity, so the podcast whose id matches is picked.
         return body == null ? null : ParseSearch(body, cc).FirstOrDefault(p => p.Id == id);
     }
+
+    /// <summary>
+    /// RALDAREX_PODCAST_DIRECTORY, one base address (a stand-in), replaces both Apple hosts; it is
+    /// read on every call.
+    /// </summary>
+    private static string Host(string real) =>
+        Environment.GetEnvironmentVariable("RALDAREX_PODCAST_DIRECTORY") is { } v && !string.IsNullOrWhiteSpace(v) ? v.Trim().TrimEnd('/') : real;
 
     // --- Episodes ---------------------------------------------------------
 

@@ -71,8 +71,10 @@ public static class RadioBrowser
     {
         Exception? last = null;
         // Mirrors are tried in array order and the first successful response wins; only when every
-        // mirror fails is the last error rethrown.
-        foreach (var mirror in Mirrors)
+        // mirror fails is the last error rethrown. RALDAREX_RADIO_BROWSER, one base address (a
+        // stand-in), replaces the mirrors; it is read on every call.
+        var local = Environment.GetEnvironmentVariable("RALDAREX_RADIO_BROWSER");
+        foreach (var mirror in string.IsNullOrWhiteSpace(local) ? Mirrors : new[] { local.Trim().TrimEnd('/') })
         {
             try
             {
