@@ -214,7 +214,8 @@ public static class Loc
             // A missing key shows as "[key]" so the gap is visible in the interface.
             return "[" + key + "]";
         }
-        return args.Length == 0 ? v : SafeFormat(v, args);
+        // Formatted even without arguments, so the braces doubled on loading come back single.
+        return SafeFormat(v, args);
     }
 
     public static string P(string key, int n, params object[] args)
