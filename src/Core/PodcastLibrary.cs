@@ -91,6 +91,7 @@ public sealed class PodcastLibrary
 
     public async Task<bool> ToggleFollowAsync(Podcast podcast)
     {
+        await EnsureLoadedAsync();
         if (IsFollowed(podcast.Id)) { await UnfollowAsync(podcast.Id); return false; }
         await FollowAsync(podcast);
         return true;
@@ -262,7 +263,8 @@ public sealed class PodcastLibrary
         long pos = Position(e.Id);
         // A duration learned from playback wins over the one parsed from the feed.
         long dur = KnownDuration(e.Id) > 0 ? KnownDuration(e.Id) : e.DurationMs;
-        return pos > 0 && dur > 0 && pos >= dur - CompletionTailMs;
+        // Without any duration, MarkCompleted's sentinel position is what marks it finished.
+        return pos > 0 && (dur > 0 ? pos >= dur - CompletionTailMs : pos >= long.MaxValue / 4);
     }
 
     public double Progress(Episode e)
