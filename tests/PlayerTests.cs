@@ -23,15 +23,13 @@ public sealed class PlayerTests : IDisposable
 
     public void Dispose() => _player.Dispose();
 
-    /// <summary>A mono 8 kHz tone of the given length, written where the test can play it.</summary>
+    /// <summary>A tone of the given length, made as the stand-in makes its episodes, written where the test can play it.</summary>
     private string Wav(string name, int seconds)
     {
-        const int rate = 8000;
-        int n = rate * seconds;
-        using var w = new BinaryWriter(File.Create(Path.Combine(_dir, name)));
-        w.Write("RIFF"u8); w.Write(36 + n * 2); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
-        w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(n * 2);
-        for (int i = 0; i < n; i++) w.Write((short)(Math.Sin(i * 2 * Math.PI * 440 / rate) * 8000));
+        var header = Stubs.Audio.WavHeader((uint)(seconds * Stubs.Audio.BytesPerSecond));
+        var bytes = new byte[header.Length + seconds * Stubs.Audio.BytesPerSecond];
+        Stubs.Audio.Fill(header, 440, 0, bytes);
+        File.WriteAllBytes(Path.Combine(_dir, name), bytes);
         return Path.Combine(_dir, name);
     }
 
