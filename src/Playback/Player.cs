@@ -314,6 +314,7 @@ public sealed class Player : INotifyPropertyChanged, IDisposable
         {
             _repo.Podcasts.MarkCompleted(Current.Episode!.Id);
             _generation++;
+            // The last of the queue stays; the pages hear of it to show it finished.
             if (_index + 1 < _queue.Count) Start(_queue, _index + 1);
             else ItemChanged?.Invoke();
             return;
