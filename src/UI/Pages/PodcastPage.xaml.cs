@@ -440,7 +440,7 @@ namespace RaldaRex.UI.Pages
             var shows = Lib.Followed.ToList();
             NoFollowed.Visibility = shows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             NewEpisodesSection.Visibility = shows.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-            if (shows.Count == 0) return;
+            if (shows.Count == 0) { FollowedList.ItemsSource = null; FollowedSubtitle.Text = ""; return; }
 
             FollowedSubtitle.Text = Loc.P("followed_subtitle", shows.Count);
             var rows = shows.Select(p => new PodcastVm(p, () => OpenShow(p),
