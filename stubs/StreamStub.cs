@@ -15,6 +15,7 @@ public sealed class StreamStub(StubData data)
         ["stream", _] => StreamAsync(ex, icyStatus: false),
         ["playlist", "empty.m3u"] => ex.SendAsync(200, "audio/x-mpegurl", "#EXTM3U\n# nothing on air\n"),
         ["playlist", "self.pls"] => ex.SendAsync(200, "audio/x-scpls", Pls(ex.Base + ex.Path, "Myself")),
+        ["playlist", "query.m3u"] => ex.SendAsync(200, "audio/x-mpegurl", M3u($"{ex.Base}/stream/deejay?id=5", "Query Radio")),
         ["playlist", var file] => PlaylistAsync(ex, file),
         // Chain n points at chain n-1, chain 0 at a stream: StreamProbe follows 2 levels, so
         // chain/1.m3u plays and chain/2.m3u is one too many.

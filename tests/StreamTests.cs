@@ -24,10 +24,11 @@ public sealed class StreamTests : IDisposable
         return true;
     }
 
-    /// <summary>A stream; a playlist (around spaces), followed to its stream; an "ICY 200 OK" server.</summary>
+    /// <summary>A stream; a playlist (around spaces), followed to its stream, whose address may hold "="; an "ICY 200 OK" server.</summary>
     [Theory]
     [InlineData("{streams}/stream/deejay", "{streams}/stream/deejay", "Radio Deejay")]
     [InlineData(" {streams}/playlist/capital.pls ", "{streams}/stream/capital", "Radio Capital")]
+    [InlineData("{streams}/playlist/query.m3u", "{streams}/stream/deejay?id=5", "Radio Deejay")]
     [InlineData("{icy}/live", "{icy}/live", "Radio Vecchia Onda")]
     public async Task Probe_FindsTheStreamAndTheNameItGives(string url, string stream, string name)
     {

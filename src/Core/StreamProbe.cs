@@ -283,12 +283,14 @@ public static class StreamProbe
         return new Result(true, url, icyName, tech);
     }
 
-    // First http(s) entry of an m3u or pls body ("File1=…" lines included).
+    // First http(s) entry of an m3u or pls body ("File1=…" lines included; an address keeps its "=").
     static string? FirstEntryOf(string body) =>
         body.Split('\n')
             .Select(l => l.Trim())
             .Where(l => l.Length > 0 && !l.StartsWith("#"))
-            .Select(l => l.Contains('=') ? l.Substring(l.IndexOf('=') + 1).Trim() : l)
-            .FirstOrDefault(l => l.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-                              || l.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
+            .Select(l => l.Contains('=') && !IsHttp(l) ? l.Substring(l.IndexOf('=') + 1).Trim() : l)
+            .FirstOrDefault(IsHttp);
+
+    static bool IsHttp(string l) => l.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+                                 || l.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
 }
