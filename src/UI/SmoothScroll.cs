@@ -39,7 +39,7 @@ public static class SmoothScroll
         // Any modifier, not only ctrl, leaves the wheel to the default handlers.
         if (Keyboard.Modifiers != ModifierKeys.None) { return; }                   // ctrl+wheel etc. are not scrolling
         ScrollViewer? viewer = FindScrollable(e.OriginalSource as DependencyObject, e.Delta);
-        if (viewer is null) { return; }                                            // nothing scrollable in this direction: let it bubble on
+        if (viewer is null) { return; }                                            // nothing to glide in this direction: let it bubble on
 
         e.Handled = true;
         State st = States.GetValue(viewer, _ => new State());
@@ -52,7 +52,10 @@ public static class SmoothScroll
         Animate(viewer, st);
     }
 
-    /// <summary>The nearest ScrollViewer above the source that can still move the wheel the asked way.</summary>
+    /// <summary>
+    /// The nearest ScrollViewer above the source that can still move the wheel the asked way; null
+    /// when that one scrolls by item (a TileList, whose offset counts rows), so WPF's own wheel moves it.
+    /// </summary>
     static ScrollViewer? FindScrollable(DependencyObject? d, int delta)
     {
         while (d is not null)
@@ -61,7 +64,7 @@ public static class SmoothScroll
             // viewer at its limit passes the wheel to an outer one.
             if (d is ScrollViewer sv && sv.ScrollableHeight > 0 && sv.VerticalScrollBarVisibility != ScrollBarVisibility.Disabled
                 && (delta < 0 ? sv.VerticalOffset < sv.ScrollableHeight - 0.5 : sv.VerticalOffset > 0.5))
-                return sv;                                                         // this one can scroll: it takes the wheel
+                return sv.CanContentScroll ? null : sv;                            // this one can scroll: it takes the wheel
             // Visual and Visual3D parents come from the visual tree; content elements such as a
             // Run have none, so the logical parent is used instead.
             d = d is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
