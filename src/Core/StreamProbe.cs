@@ -69,8 +69,7 @@ public static class StreamProbe
         // Only surrounding whitespace is removed; the address is otherwise probed exactly as
         // entered.
         var url = rawUrl.Trim();
-        if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-            && !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+        if (!IsHttp(url))
             return new Result(false, url, Fail: Failure.Scheme);
 
         try
