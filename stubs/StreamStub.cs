@@ -16,6 +16,9 @@ public sealed class StreamStub(StubData data)
         ["playlist", "empty.m3u"] => ex.SendAsync(200, "audio/x-mpegurl", "#EXTM3U\n# nothing on air\n"),
         ["playlist", "self.pls"] => ex.SendAsync(200, "audio/x-scpls", Pls(ex.Base + ex.Path, "Myself")),
         ["playlist", "query.m3u"] => ex.SendAsync(200, "audio/x-mpegurl", M3u($"{ex.Base}/stream/deejay?id=5", "Query Radio")),
+        ["playlist", "mpegurl.m3u"] => ex.SendAsync(200, "audio/mpegurl", M3u($"{ex.Base}/stream/rai1", "Rai Radio 1")),
+        // A playlist whose entry is the old SHOUTcast server.
+        ["playlist", "live.m3u"] => ex.SendAsync(200, "audio/x-mpegurl", M3u(data.Stations.First(s => s.Slug == "live").UrlResolved, "Live")),
         ["playlist", var file] => PlaylistAsync(ex, file),
         // Chain n points at chain n-1, chain 0 at a stream: StreamProbe follows 2 levels, so
         // chain/1.m3u plays and chain/2.m3u is one too many.

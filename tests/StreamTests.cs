@@ -24,12 +24,14 @@ public sealed class StreamTests : IDisposable
         return true;
     }
 
-    /// <summary>A stream; a playlist (around spaces), followed to its stream, whose address may hold "="; an "ICY 200 OK" server.</summary>
+    /// <summary>A stream; an "ICY 200 OK" server; a playlist (around spaces, or typed audio/mpegurl), followed to its stream, whose address may hold "=" or be such a server.</summary>
     [Theory]
     [InlineData("{streams}/stream/deejay", "{streams}/stream/deejay", "Radio Deejay")]
     [InlineData(" {streams}/playlist/capital.pls ", "{streams}/stream/capital", "Radio Capital")]
     [InlineData("{streams}/playlist/query.m3u", "{streams}/stream/deejay?id=5", "Radio Deejay")]
     [InlineData("{icy}/live", "{icy}/live", "Radio Vecchia Onda")]
+    [InlineData("{streams}/playlist/live.m3u", "{icy}/live", "Radio Vecchia Onda")]
+    [InlineData("{streams}/playlist/mpegurl.m3u", "{streams}/stream/rai1", "Rai Radio 1")]
     public async Task Probe_FindsTheStreamAndTheNameItGives(string url, string stream, string name)
     {
         var r = await StreamProbe.ProbeAsync(At(url));

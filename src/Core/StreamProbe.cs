@@ -232,12 +232,14 @@ public static class StreamProbe
         var isHls = lower.EndsWith(".m3u8") || type.Contains("apple.mpegurl");
 
         // HLS manifests are playable as is and are not opened as m3u playlists; a playlist-looking
-        // URL that answers with mpeg or aac audio is treated as a stream.
+        // URL that answers with mpeg or aac audio (not audio/mpegurl) is treated as a stream.
         if (!isHls
             && (lower.EndsWith(".pls") || lower.EndsWith(".m3u") || PlaylistTypes.Any(type.StartsWith))
-            && !type.StartsWith("audio/mpeg")
+            && (!type.StartsWith("audio/mpeg") || type.StartsWith("audio/mpegurl"))
             && !type.StartsWith("audio/aac"))
         {
+            // The client's timeout ends with the headers, so the body gets one of its own.
+            using var cts = new CancellationTokenSource(Http.Timeout);
             await using var stream = await resp.Content.ReadAsStreamAsync();
             var buffer = new byte[64 * 1024];
             int read = 0;
@@ -245,7 +247,7 @@ public static class StreamProbe
             // entry matters.
             while (read < buffer.Length)
             {
-                int n = await stream.ReadAsync(buffer.AsMemory(read, buffer.Length - read), default);
+                int n = await stream.ReadAsync(buffer.AsMemory(read, buffer.Length - read), cts.Token);
                 if (n <= 0) break;
                 read += n;
             }
@@ -257,7 +259,12 @@ public static class StreamProbe
             // until the depth limit.
             if (first.Equals(url, StringComparison.OrdinalIgnoreCase))
                 return new Result(false, url, Fail: Failure.SelfPlaylist);
-            return await ProbeOnceAsync(first, depth + 1);
+            try { return await ProbeOnceAsync(first, depth + 1); }
+            // An old ICY server behind the playlist is probed raw at its own address, not the playlist's.
+            catch (HttpRequestException e) when (LooksLikeShoutcast(e))
+            {
+                return await ProbeIcyAsync(first) ?? new Result(false, first, Fail: Failure.Connection, Detail: e.Message);
+            }
         }
 
         // With no audio content type or ICY headers, the file extension alone can still mark a
