@@ -36,6 +36,21 @@ public class LocalMusicLibraryTests
         Assert.Equal(Enumerable.Range(0, 6), lib.Tracks.Select(t => t.Index));
     }
 
+    [Fact]
+    public async Task Scan_OvertakenByANewFolder_LeavesTheNewFoldersTracks()
+    {
+        var (first, second, gate) = (MakeFolder(), MakeFolder(), new TaskCompletionSource());
+        var lib = new LocalMusicLibrary { TagReader = async path => { if (path.StartsWith(first)) await gate.Task; return default; } };
+
+        var old = lib.SetFolderAsync(first);
+        await lib.SetFolderAsync(second);
+        gate.SetResult();
+        await old;
+
+        Assert.Equal(6, lib.Tracks.Count(t => t.Path.StartsWith(second)));
+        Assert.Equal(6, lib.Tracks.Count);
+    }
+
     [Theory]
     [InlineData(true, 6)]
     [InlineData(false, 0)]

@@ -27,6 +27,8 @@ public sealed class LocalMusicLibrary
 
     private readonly Dictionary<string, Track> _index = new();
     private bool _loaded;
+    // Counts the scans started, so a scan that a newer one has overtaken publishes nothing.
+    private int _scan;
 
     public event Action? Changed;
 
@@ -92,6 +94,7 @@ public sealed class LocalMusicLibrary
             Publish(new List<Track>(), "");
             return;
         }
+        var scan = ++_scan;
         Scanning = true;
         Scanned = 0;
         Changed?.Invoke();
@@ -107,6 +110,9 @@ public sealed class LocalMusicLibrary
                 // refreshes.
                 if (withTags.Count % 25 == 0) Changed?.Invoke();
             }
+            // A folder picked (with its own scan) or cleared while this scan read tags makes its
+            // tracks stale.
+            if (scan != _scan || folder != Folder) return;
             var name = new DirectoryInfo(folder).Name;
             Publish(withTags, name);
             // The cache is written only after a complete scan; an exception from a tag reader is
@@ -116,8 +122,9 @@ public sealed class LocalMusicLibrary
         }
         finally
         {
-            // Runs even when the walk throws, so the scanning state never stays set.
-            Scanning = false;
+            // Runs even when the walk throws, so the scanning state never stays set; an overtaken
+            // scan leaves it to the newer one.
+            if (scan == _scan) Scanning = false;
             Changed?.Invoke();
         }
     }
