@@ -125,6 +125,7 @@ public class StationRepositoryTests
         Assert.False(genres.ContainsKey("Zsolo"));
         Assert.Equal(2, regions["Zreg"]);
         Assert.False(regions.ContainsKey("Zlone"));
+        Assert.Equal(["1", "2"], repo.ByRegion("Zreg").Select(s => s.Id));
     }
 
     [Fact]

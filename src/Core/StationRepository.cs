@@ -187,7 +187,7 @@ public sealed class StationRepository
         RegionCounts().Keys.OrderBy(r => r, StringComparer.CurrentCultureIgnoreCase).ToList();
 
     public List<Station> ByRegion(string region) =>
-        Stations.Where(s => string.Equals(s.Region, region, StringComparison.OrdinalIgnoreCase))
+        Stations.Where(s => string.Equals(s.Region?.Trim(), region, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(s => s.SortKey).ToList();
 
     /// <summary>
