@@ -127,12 +127,14 @@ public partial class RadioPage : PageBase
     {
         if (_countryCode == null || _countryLoading) return;
         _countryLoading = true;
-        // The code is captured before the await. The page is redrawn only if the same country is
-        // still open when the refresh returns.
+        // The code is captured before the await. The result is kept only if the same country is
+        // still open when the refresh returns; a country opened meanwhile waited behind the refresh,
+        // so the redraw starts its own download.
         var code = _countryCode;
-        _countryStations = await Repo.RefreshWorldAsync(code);
+        var loaded = await Repo.RefreshWorldAsync(code);
         _countryLoading = false;
-        if (_countryCode == code) Render();
+        if (_countryCode == code) _countryStations = loaded;
+        if (_world && _countryCode != null) Render();
     }
 
     private void SearchOnline_Click(object sender, MouseButtonEventArgs e) => OpenOnlineSearch();
@@ -309,10 +311,13 @@ public partial class RadioPage : PageBase
                 _countryLoading = true;
                 var loaded = await Repo.WorldStationsAsync(code);
                 _countryLoading = false;
-                // The user may have opened another country or gone back while the download ran.
-                // The result is then dropped so it cannot fill the wrong page.
-                if (_countryCode != code) return;
+                // The user may have opened another country or gone back while the download ran: the
+                // result is then dropped so it cannot fill the wrong page, and a country opened
+                // meanwhile, which waited behind this download, is drawn anew and starts its own. In
+                // the Italy view the result is kept but not drawn.
+                if (_countryCode != code) { if (_world && _countryCode != null) Render(); return; }
                 _countryStations = loaded;
+                if (!_world) return;
             }
             else return;
         }
