@@ -105,8 +105,12 @@ public static class ImageCache
                     Slots.Release();
                 }
             }
-            // Decoding happens outside the slot, so a slow decode does not hold up downloads.
-            return Decode(bytes, decodeWidth);
+            // Decoding happens outside the slot, so a slow decode does not hold up downloads. A file
+            // that does not decode (a page that is not an image, a cut write) is deleted, so the
+            // retry downloads it again.
+            var image = Decode(bytes, decodeWidth);
+            if (image is null) File.Delete(file);
+            return image;
         }
         catch
         {
