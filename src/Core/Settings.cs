@@ -8,6 +8,8 @@ public sealed class Settings
     // Saving is throttled: bursts (volume drags, the EQ editor) would otherwise hammer the disk.
     private static readonly object Gate = new();
     private static System.Threading.Timer? _saveTimer;
+    // The thread that asks for saves (the UI's), where the lists and dictionaries change.
+    private static SynchronizationContext? _context;
     public static Settings Current { get; private set; } = new();
     /// <summary>
     /// Resolving Paths.Data here triggers the Paths static constructor, so any data-folder move is
@@ -28,8 +30,11 @@ public sealed class Settings
     {
         lock (Gate)
         {
-            // The timer is created once, stopped, and reused for every later save request.
-            _saveTimer ??= new System.Threading.Timer(_ => SaveNow(), null, Timeout.Infinite, Timeout.Infinite);
+            // The timer is created once, stopped, and reused for every later save request. Its write
+            // is posted back to the UI thread, so it never walks a collection while it changes.
+            _context = SynchronizationContext.Current ?? _context;
+            _saveTimer ??= new System.Threading.Timer(_ => { if (_context != null) _context.Post(_ => SaveNow(), null); else SaveNow(); },
+                null, Timeout.Infinite, Timeout.Infinite);
             // Each call pushes the write 400 ms into the future, so a burst produces a single
             // write 400 ms after the last change.
             _saveTimer.Change(400, Timeout.Infinite);
