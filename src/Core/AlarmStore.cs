@@ -9,6 +9,9 @@ namespace RaldaRex.Core;
 public sealed class AlarmStore
 {
     private static readonly string FilePath = Path.Combine(Paths.Data, "alarms.json");
+    // The scheduler's timer thread and the UI thread both change the list: each change reads and
+    // replaces it under this lock, so neither overwrites the other.
+    private readonly object _gate = new();
     public event Action? Changed;
 
     /// <summary>
@@ -38,18 +41,24 @@ public sealed class AlarmStore
     {
         // Replacing by Id makes Save an upsert, and the list stays sorted by time of day, so two
         // alarms at 07:30 keep no set order between them.
-        var list = Alarms.Where(a => a.Id != alarm.Id).Append(alarm)
-            .OrderBy(a => a.Hour).ThenBy(a => a.Minute).ToList();
-        Put(list);
+        lock (_gate)
+        {
+            var list = Alarms.Where(a => a.Id != alarm.Id).Append(alarm)
+                .OrderBy(a => a.Hour).ThenBy(a => a.Minute).ToList();
+            Put(list);
+        }
     }
 
     public void Remove(string id)
     {
-        var list = Alarms.Where(a => a.Id != id).ToList();
-        // Only a real removal writes the file and raises Changed; an unknown id does nothing.
-        if (list.Count != Alarms.Count)
+        lock (_gate)
         {
-            Put(list);
+            var list = Alarms.Where(a => a.Id != id).ToList();
+            // Only a real removal writes the file and raises Changed; an unknown id does nothing.
+            if (list.Count != Alarms.Count)
+            {
+                Put(list);
+            }
         }
     }
 

@@ -52,9 +52,12 @@ public sealed class DeviceWatcher : System.IDisposable
         _known = now;
         Connected = now.OrderBy(n => n).ToList();
         // Nothing changed, so neither Changed nor any playback action fires; a steady roster is
-        // silent.
+        // silent, and an empty first roster is still the baseline.
         if (arrived.Count == 0 && left.Count == 0)
+        {
+            _primed = true;
             return;
+        }
         Changed?.Invoke();
         // The first poll only learns what is already plugged in; acting on it would
         // resume playback the user never asked for when the app starts.

@@ -482,7 +482,10 @@ namespace RaldaRex.UI.Pages
             _latestLoading = true;
             // The flag is reset in finally so a failed fetch does not block later attempts; the
             // exception still propagates and skips the render below.
-            try { _latest = await Lib.LatestOfFollowedAsync(2); }
+            // Episodes fetched for a follow set that changed meanwhile are dropped, so the redraw
+            // fetches again.
+            var follows = Lib.Followed.Select(p => p.Id).ToList();
+            try { var latest = await Lib.LatestOfFollowedAsync(2); if (follows.SequenceEqual(Lib.Followed.Select(p => p.Id))) _latest = latest; }
             finally { _latestLoading = false; }
             // The fetch re-renders only when the user is still on the Followed page without an
             // open show, so it never pulls them away from another view.
