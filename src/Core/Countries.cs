@@ -119,7 +119,7 @@ public static class Countries
         {
             return "";
         }
-        // FormD splits "é" into "e" plus a combining mark, which the loop drops; "Ã‰tats-Unis"
+        // FormD splits "é" into "e" plus a combining mark, which the loop drops; "États-Unis"
         // becomes "etats-unis".
         var d = s.Trim().ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormD);
         var b = new System.Text.StringBuilder(d.Length);
