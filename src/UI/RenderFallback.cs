@@ -66,11 +66,9 @@ public static class RenderFallback
                     // Set before the colour test so a dark reading also ends probing: each window
                     // gets at most one verdict.
                     done = true;                                                       // one decision per window
-                    // COLORREF keeps red in the low byte and blue in bits 16 to 23, so the names b
-                    // and r here are the other way round; the test below needs all three channels
-                    // high, so it is unaffected.
-                    uint b = pixel & 0xFF, g = (pixel >> 8) & 0xFF, r = (pixel >> 16) & 0xFF;
-                    if (b > 250 && g > 250 && r > 250)
+                    // COLORREF keeps red in the low byte and blue in bits 16 to 23.
+                    uint r = pixel & 0xFF, g = (pixel >> 8) & 0xFF, b = (pixel >> 16) & 0xFF;
+                    if (r > 250 && g > 250 && b > 250)
                         ForceSoftware("the hardware pipeline presented a blank window", log);
                 }
                 finally { ReleaseDC(IntPtr.Zero, dc); }
