@@ -378,7 +378,7 @@ public sealed class StationRepository
         WorldSyncingChanged?.Invoke(key, true);
         try
         {
-            var fresh = await RadioBrowser.StationsByCountryAsync(key, 100);
+            var fresh = await RadioBrowser.StationsByCountryAsync(key, RadioBrowser.CountryPageSize);
             // An empty reply keeps the previous in-memory list and leaves the disk file untouched.
             if (fresh.Count > 0)
             {
