@@ -185,14 +185,14 @@ public static class PodcastDirectory
                 string? id = Str(e, "collectionId") ?? Str(e, "trackId");
                 string? name = Str(e, "collectionName") ?? Str(e, "trackName");
                 if (id == null || name == null) continue;
-                string? file = Str(e, "feedUrl");
+                string? feed = Str(e, "feedUrl");
                 results.Add(new Podcast
                 {
                     Id = id,
                     Name = name,
                     Author = Str(e, "artistName") ?? "",
                     ArtworkUrl = Str(e, "artworkUrl600") ?? BigArtwork(Str(e, "artworkUrl100")),
-                    FeedUrl = file != null && file.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? file : null,
+                    FeedUrl = feed != null && feed.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? feed : null,
                     Genre = Str(e, "primaryGenreName") ?? "",
                     Country = country,
                 });

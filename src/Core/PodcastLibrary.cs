@@ -315,9 +315,9 @@ public sealed class PodcastLibrary
         var indexed = _podcastIndex.TryGetValue(podcast.Id, out var known) ? known : null;
         if (indexed?.FeedUrl != null)
         {
-            var fix = podcast.Clone();
-            fix.FeedUrl = indexed.FeedUrl;
-            return fix;
+            var withFeed = podcast.Clone();
+            withFeed.FeedUrl = indexed.FeedUrl;
+            return withFeed;
         }
 
         // Lookup uses the show's own country, which falls back to "IT" when empty.
