@@ -464,7 +464,7 @@ namespace RaldaRex.UI.Pages
                 NewEpisodesProgress.Visibility = Visibility.Collapsed;
                 // At most eight of the latest episodes are listed; each plays within its show's
                 // episodes already in memory.
-                var vms = _latest.Take(8).ToList().Select(e => new EpisodeVm(e, Lib, true,
+                var vms = _latest.Take(8).Select(e => new EpisodeVm(e, Lib, true,
                         () => Player.PlayEpisode(e, Lib.EpisodesInMemory(e.PodcastId))))
                     .ToList();
                 _episodeVms.AddRange(vms);

@@ -70,7 +70,7 @@ public partial class SettingsPage : PageBase
             LanguageBox.Items.Add(new ComboBoxItem { Content = code == "system" ? Loc.S("pc_language_system") : name, Tag = code });
         // FindIndex gives -1 when the saved language is not in Loc.Languages, and Math.Max turns
         // that into 0. So an unknown code shows the first entry without changing the setting.
-        LanguageBox.SelectedIndex = Math.Max(0, Loc.Languages.ToList().FindIndex(l => l.Item1 == s.Language));
+        LanguageBox.SelectedIndex = Math.Max(0, Loc.Languages.ToList().FindIndex(l => l.Tag == s.Language));
 
         EqToggle.IsChecked = s.EqEnabled;
         AutoSkipToggle.IsChecked = s.AutoSkipUnreachable;
@@ -140,7 +140,7 @@ public partial class SettingsPage : PageBase
         devices = devices.Where(d => d.Name.Length > 0).ToList();
         foreach (var (name, desc) in devices)
             DeviceBox.Items.Add(new ComboBoxItem { Content = desc, Tag = name });
-        var sel = devices.ToList().FindIndex(d => d.Name == s.AudioDevice);
+        var sel = devices.FindIndex(d => d.Name == s.AudioDevice);
         // An empty or unknown AudioDevice misses the search (-1) and selects the default entry. A
         // match at list position 2 selects combo item 3.
         DeviceBox.SelectedIndex = sel < 0 ? 0 : sel + 1;
