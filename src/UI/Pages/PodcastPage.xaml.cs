@@ -61,9 +61,9 @@ namespace RaldaRex.UI.Pages
              * One change handler per pill bar, through the descriptor of
              * SelectedIndex.
              */
-            var dpd = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(
+            var descriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(
                 PillBar.SelectedIndexProperty, typeof(PillBar));
-            dpd.AddValueChanged(Pills, (_, _) =>
+            descriptor.AddValueChanged(Pills, (_, _) =>
             {
                 _mode = Pills.SelectedIndex;
                 // Changing mode drops any opened country, so returning to world mode starts from
@@ -71,7 +71,7 @@ namespace RaldaRex.UI.Pages
                 _countryCode = null; /* a pill click lands on the continent list */
                 Render();
             });
-            dpd.AddValueChanged(ContinentPills, (_, _) =>
+            descriptor.AddValueChanged(ContinentPills, (_, _) =>
             {
                 // The index is clamped to 0–5 so an out-of-range or unset selection (such as -1)
                 // still maps to a continent value.
