@@ -29,17 +29,10 @@ public sealed class CatalogueSyncTests : IDisposable
 
     private static List<string> Names(IEnumerable<Station> list) => list.Select(s => s.Name).ToList();
 
-    private static async Task<StationRepository> Loaded()
-    {
-        var repo = new StationRepository();
-        await repo.EnsureLoadedAsync();
-        return repo;
-    }
-
     [Fact]
     public async Task Sync_MergesTheItalianDirectoryIntoTheBundledList_AndCachesIt()
     {
-        var repo = await Loaded();
+        var repo = await StationRepositoryTests.Reload();
         var bundled = repo.Stations.Count;
 
         // 25 Italian rows: two failed their check, "RTL 102.5 HD" and "Radio Company 128k" fold into
@@ -55,13 +48,13 @@ public sealed class CatalogueSyncTests : IDisposable
         var hd = repo.Stations.Single(s => s.Name == "Radio Company HD");
         Assert.Equal((_stubs.Streams + "/stream/companyhd", "AAC", 256, "Pop", "Veneto", "IT"),
             (hd.StreamUrl, hd.Codec, hd.Bitrate, hd.Genre, hd.Region, hd.Country));
-        Assert.Equal(repo.Stations.Select(s => s.Id), (await Loaded()).Stations.Select(s => s.Id));
+        Assert.Equal(repo.Stations.Select(s => s.Id), (await StationRepositoryTests.Reload()).Stations.Select(s => s.Id));
     }
 
     [Fact]
     public async Task Search_FindsTheDirectorysStationsByNameAndRegion()
     {
-        var repo = await Loaded();
+        var repo = await StationRepositoryTests.Reload();
         await repo.SyncAsync();
 
         Assert.Equal(["Radio Company HD"], Names(repo.Search("company")));
@@ -71,7 +64,7 @@ public sealed class CatalogueSyncTests : IDisposable
     [Fact]
     public async Task GenresAndRegions_GainTheGroupsTheDirectoryFills()
     {
-        var repo = await Loaded();
+        var repo = await StationRepositoryTests.Reload();
         var (genres, regions) = (repo.Genres(), repo.Regions());
 
         await repo.SyncAsync();

@@ -37,7 +37,7 @@ public class StationRepositoryTests
         return await Reload();
     }
 
-    private static async Task<StationRepository> Reload()
+    internal static async Task<StationRepository> Reload()
     {
         var repo = new StationRepository();
         await repo.EnsureLoadedAsync();
